@@ -1,0 +1,98 @@
+using System;
+using System.Collections.Generic;
+using System.Data.OleDb;
+using System.Data;
+using System.Windows.Forms;
+
+namespace jieshou
+{
+    /// <summary>
+    /// Static helpers over the Jet file xuening.mdb, which resolves against the current working
+    /// directory. Each call opens its own connection.
+    /// </summary>
+    class DBlink
+    {
+        public static bool kaiguan = true;
+        public static bool kaiguan2 = true;
+        public static DataTable Select(string sql)
+        {
+            return Select(sql, new OleDbParameter[0]);
+        }
+        public static DataTable Select(string sql, params OleDbParameter[] parameters)
+        {
+            OleDbConnection Conn;
+            Conn = new OleDbConnection("Provider=Microsoft.Jet.OLEDB.4.0;Data Source=xuening.mdb;Persist Security Info=False");
+            DataTable da = new DataTable();
+
+            if (Conn.State == ConnectionState.Closed)
+            {
+                kaiguan = true;
+                // Open is retried until it succeeds and every exception is swallowed, so a call
+                // does not return while the file cannot be opened.
+                while (kaiguan)
+                {
+                    try
+                    {
+
+                        Conn.Open();
+                        kaiguan = false;
+
+
+                    }
+                    catch (Exception)
+                    {
+
+
+
+                    }
+                }
+            }
+            OleDbDataAdapter ss3 = new OleDbDataAdapter(sql, Conn);
+            // Jet binds ? placeholders by position, so parameters must follow placeholder order;
+            // their names are ignored.
+            ss3.SelectCommand.Parameters.AddRange(parameters);
+            ss3.Fill(da);
+            return da;
+        }
+        public static bool Execute(string sql)
+        {
+            return Execute(sql, new OleDbParameter[0]);
+        }
+        public static bool Execute(string sql, params OleDbParameter[] parameters)
+        {
+            OleDbConnection Conn;
+            Conn = new OleDbConnection("Provider=Microsoft.Jet.OLEDB.4.0;Data Source=xuening.mdb;Persist Security Info=False");
+            bool dd = true;
+
+            if (Conn.State == ConnectionState.Closed)
+            {
+                kaiguan2 = true;
+                while (kaiguan2)
+                {
+                    try
+                    {
+
+                        Conn.Open();
+                        kaiguan2 = false;
+
+
+                    }
+                    catch (Exception)
+                    {
+
+
+
+                    }
+                }
+            }
+
+            OleDbCommand com;
+            com = new OleDbCommand(sql, Conn);
+            com.Parameters.AddRange(parameters);
+            com.ExecuteNonQuery();
+            // dd never changes, so this returns true; a failed statement surfaces as an exception
+            // from ExecuteNonQuery.
+            return dd;
+        }
+    }
+}
