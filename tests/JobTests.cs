@@ -49,6 +49,7 @@ namespace jieshou.Tests
             ui.Join();
             line.Kill();
             line.WaitForExit();
+            Directory.Delete(folder, true);
         }
 
         [Fact]
