@@ -28,7 +28,7 @@ namespace jieshou.Tests
         {
             Directory.CreateDirectory(folder);
             Sql(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "xuening.sql")));
-            Sql("insert into huanzheluru values ('7', '', '" + Today + "'), ('7', '', '" + Yesterday + "')");
+            Sql("insert into huanzheluru values (?, ?, ?), (?, ?, ?)", "7", "", Today, "7", "", Yesterday);
             line = Process.Start("socat", "pty,raw,echo=0,link=/dev/ttyS9 pty,raw,echo=0,link=" + Analyzer);
             WaitFor(() => File.Exists("/dev/ttyS9") && File.Exists(Analyzer));
             Environment.CurrentDirectory = folder;
@@ -72,20 +72,20 @@ namespace jieshou.Tests
             DataRow row = Sql("select * from jieguobiao").Rows[0];
             Assert.Equal(new object[] { "7", "APTT", "35.2" }, new[] { row["jianyanhao"], row["xiangmu"], row["jieguo"] });
             Assert.Equal(DateTime.Today, ((DateTime)row["shijian"]).Date);
-            WaitFor(() => Sql("select * from huanzheluru where shifouchujieguo='已出结果'").Rows.Count == 1);
-            Assert.Equal(DateTime.Today, ((DateTime)Sql("select * from huanzheluru where shifouchujieguo='已出结果'").Rows[0]["shijian"]).Date);
+            WaitFor(() => Sql("select * from huanzheluru where shifouchujieguo=?", "已出结果").Rows.Count == 1);
+            Assert.Equal(DateTime.Today, ((DateTime)Sql("select * from huanzheluru where shifouchujieguo=?", "已出结果").Rows[0]["shijian"]).Date);
         }
 
         [Fact]
         public void ReceiveTheSameSampleAgainUpdatesTodaysRowOnly()
         {
-            Sql("insert into jieguobiao values ('7', 'APTT', '30.0', '" + Yesterday + "')");
+            Sql("insert into jieguobiao values (?, ?, ?, ?)", "7", "APTT", "30.0", Yesterday);
             Send("7", "APTT", "35.2");
             WaitFor(() => Sql("select * from jieguobiao").Rows.Count == 2);
             Send("7", "APTT", "36.1");
-            WaitFor(() => Sql("select * from jieguobiao where jieguo='36.1'").Rows.Count == 1);
+            WaitFor(() => Sql("select * from jieguobiao where jieguo=?", "36.1").Rows.Count == 1);
             Assert.Equal(2, Sql("select * from jieguobiao").Rows.Count);
-            Assert.Equal(1, Sql("select * from jieguobiao where jieguo='30.0'").Rows.Count);
+            Assert.Equal(1, Sql("select * from jieguobiao where jieguo=?", "30.0").Rows.Count);
         }
 
         [Fact]
@@ -93,8 +93,8 @@ namespace jieshou.Tests
         {
             Send("7", "PT", "12.5", "INR", "1.02");
             WaitFor(() => Sql("select * from jieguobiao").Rows.Count == 2);
-            Assert.Equal("12.5", Sql("select jieguo from jieguobiao where xiangmu='PT'").Rows[0][0]);
-            Assert.Equal("1.02", Sql("select jieguo from jieguobiao where xiangmu='INR'").Rows[0][0]);
+            Assert.Equal("12.5", Sql("select jieguo from jieguobiao where xiangmu=?", "PT").Rows[0][0]);
+            Assert.Equal("1.02", Sql("select jieguo from jieguobiao where xiangmu=?", "INR").Rows[0][0]);
         }
 
         [Fact]
@@ -151,13 +151,18 @@ namespace jieshou.Tests
             }
         }
 
-        private DataTable Sql(string sql)
+        private DataTable Sql(string sql, params object[] values)
         {
             using (SqliteConnection connection = new SqliteConnection("Data Source=" + Path.Combine(folder, "xuening.mdb")))
             {
                 connection.Open();
                 DataTable table = new DataTable();
-                new SqliteDataAdapter(sql, connection).Fill(table);
+                SqliteCommand command = new SqliteCommand(sql, connection);
+                foreach (object value in values)
+                {
+                    command.Parameters.Add(new SqliteParameter { Value = value });
+                }
+                new SqliteDataAdapter(command).Fill(table);
                 return table;
             }
         }
