@@ -2,13 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Data.OleDb;
 using System.Data;
+using System.Threading;
 using System.Windows.Forms;
 
 namespace jieshou
 {
     /// <summary>
     /// Static helpers over the Jet file xuening.mdb, which resolves against the current working
-    /// directory. Each call opens its own connection.
+    /// directory. Each call opens its own connection and closes it before returning.
     /// </summary>
     class DBlink
     {
@@ -27,8 +28,9 @@ namespace jieshou
             if (Conn.State == ConnectionState.Closed)
             {
                 kaiguan = true;
-                // Open is retried until it succeeds and every exception is swallowed, so a call
-                // does not return while the file cannot be opened.
+                // Open is retried a tenth of a second apart while the file cannot be opened; after
+                // five seconds its last error is thrown.
+                int tries = 0;
                 while (kaiguan)
                 {
                     try
@@ -41,17 +43,22 @@ namespace jieshou
                     }
                     catch (Exception)
                     {
-
-
-
+                        if (++tries == 50)
+                        {
+                            throw;
+                        }
+                        Thread.Sleep(100);
                     }
                 }
             }
-            OleDbDataAdapter ss3 = new OleDbDataAdapter(sql, Conn);
-            // Jet binds ? placeholders by position, so parameters must follow placeholder order;
-            // their names are ignored.
-            ss3.SelectCommand.Parameters.AddRange(parameters);
-            ss3.Fill(da);
+            using (Conn)
+            using (OleDbDataAdapter ss3 = new OleDbDataAdapter(sql, Conn))
+            {
+                // Jet binds ? placeholders by position, so parameters must follow placeholder order;
+                // their names are ignored.
+                ss3.SelectCommand.Parameters.AddRange(parameters);
+                ss3.Fill(da);
+            }
             return da;
         }
         public static bool Execute(string sql)
@@ -67,6 +74,7 @@ namespace jieshou
             if (Conn.State == ConnectionState.Closed)
             {
                 kaiguan2 = true;
+                int tries = 0;
                 while (kaiguan2)
                 {
                     try
@@ -79,17 +87,23 @@ namespace jieshou
                     }
                     catch (Exception)
                     {
-
-
-
+                        if (++tries == 50)
+                        {
+                            throw;
+                        }
+                        Thread.Sleep(100);
                     }
                 }
             }
 
             OleDbCommand com;
             com = new OleDbCommand(sql, Conn);
-            com.Parameters.AddRange(parameters);
-            com.ExecuteNonQuery();
+            using (Conn)
+            using (com)
+            {
+                com.Parameters.AddRange(parameters);
+                com.ExecuteNonQuery();
+            }
             // dd never changes, so this returns true; a failed statement surfaces as an exception
             // from ExecuteNonQuery.
             return dd;

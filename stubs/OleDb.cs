@@ -10,7 +10,7 @@ using Mono.Data.Sqlite;
 
 namespace System.Data.OleDb
 {
-    class OleDbConnection
+    class OleDbConnection : IDisposable
     {
         private readonly string file;
         internal SqliteConnection Sqlite;
@@ -32,6 +32,15 @@ namespace System.Data.OleDb
             connection.Open();
             Sqlite = connection;
         }
+
+        /// <summary>Closes the file.</summary>
+        public void Dispose()
+        {
+            if (Sqlite != null)
+            {
+                Sqlite.Dispose();
+            }
+        }
     }
 
     class OleDbParameter
@@ -44,7 +53,7 @@ namespace System.Data.OleDb
         }
     }
 
-    class OleDbCommand
+    class OleDbCommand : IDisposable
     {
         private readonly string sql;
         private readonly OleDbConnection connection;
@@ -58,7 +67,15 @@ namespace System.Data.OleDb
 
         public int ExecuteNonQuery()
         {
-            return ToSqlite().ExecuteNonQuery();
+            using (SqliteCommand command = ToSqlite())
+            {
+                return command.ExecuteNonQuery();
+            }
+        }
+
+        /// <summary>Nothing to release: each run's SQLite command is disposed when it ends.</summary>
+        public void Dispose()
+        {
         }
 
         internal SqliteCommand ToSqlite()
@@ -82,7 +99,7 @@ namespace System.Data.OleDb
         }
     }
 
-    class OleDbDataAdapter
+    class OleDbDataAdapter : IDisposable
     {
         public readonly OleDbCommand SelectCommand;
 
@@ -93,7 +110,15 @@ namespace System.Data.OleDb
 
         public int Fill(DataTable dataTable)
         {
-            return new SqliteDataAdapter(SelectCommand.ToSqlite()).Fill(dataTable);
+            using (SqliteCommand command = SelectCommand.ToSqlite())
+            {
+                return new SqliteDataAdapter(command).Fill(dataTable);
+            }
+        }
+
+        public void Dispose()
+        {
+            SelectCommand.Dispose();
         }
     }
 }

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Mono.Data.Sqlite;
 using Xunit;
@@ -74,6 +75,8 @@ namespace jieshou.Tests
             Assert.Equal(DateTime.Today, ((DateTime)row["shijian"]).Date);
             WaitFor(() => Sql("select * from huanzheluru where shifouchujieguo=?", "已出结果").Rows.Count == 1);
             Assert.Equal(DateTime.Today, ((DateTime)Sql("select * from huanzheluru where shifouchujieguo=?", "已出结果").Rows[0]["shijian"]).Date);
+            // Every connection that the start and the save opened is closed again.
+            WaitFor(() => !Output("ls", "-l /proc/" + Process.GetCurrentProcess().Id + "/fd").Contains("xuening.mdb"));
         }
 
         [Fact]
@@ -115,6 +118,18 @@ namespace jieshou.Tests
         }
 
         [Fact]
+        public void DBlinkThrowsWhenXueningMdbCannotBeOpened()
+        {
+            File.Move(Path.Combine(folder, "xuening.mdb"), Path.Combine(folder, "moved"));
+            Type dblink = typeof(Form1).Assembly.GetType("jieshou.DBlink");
+            foreach (string call in new[] { "Select", "Execute" })
+            {
+                Task run = Task.Run(() => dblink.GetMethod(call, new[] { typeof(string) }).Invoke(null, new object[] { "delete from jieguobiao" }));
+                Assert.Throws<AggregateException>(() => run.Wait(TimeSpan.FromSeconds(20)));
+            }
+        }
+
+        [Fact]
         public void TrayDoubleClickShowsTheWindowAgain()
         {
             NotifyIcon icon = (NotifyIcon)Member(form, "notifyIcon1");
@@ -133,6 +148,14 @@ namespace jieshou.Tests
         {
             string analyzer = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "analyzer");
             Process.Start("bash", "\"" + analyzer + "\" \"" + line + "\" " + string.Join(" ", frame)).WaitForExit();
+        }
+
+        private static string Output(string command, string arguments)
+        {
+            Process run = Process.Start(new ProcessStartInfo(command, arguments) { RedirectStandardOutput = true, UseShellExecute = false });
+            string output = run.StandardOutput.ReadToEnd();
+            run.WaitForExit();
+            return output;
         }
 
         private static object Member(object target, string name)
@@ -157,13 +180,15 @@ namespace jieshou.Tests
             {
                 connection.Open();
                 DataTable table = new DataTable();
-                SqliteCommand command = new SqliteCommand(sql, connection);
-                foreach (object value in values)
+                using (SqliteCommand command = new SqliteCommand(sql, connection))
                 {
-                    command.Parameters.Add(new SqliteParameter { Value = value });
+                    foreach (object value in values)
+                    {
+                        command.Parameters.Add(new SqliteParameter { Value = value });
+                    }
+                    new SqliteDataAdapter(command).Fill(table);
+                    return table;
                 }
-                new SqliteDataAdapter(command).Fill(table);
-                return table;
             }
         }
     }
