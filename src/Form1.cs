@@ -57,12 +57,12 @@ namespace jieshou
                 MessageBox.Show("机器端口故障，请检查端口！", "信息提示！", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 Application.Exit();
                 Application.ExitThread();
+                return;
             }
             m_SerialPort.DataReceived += new SerialDataReceivedEventHandler(m_SerialPort_DataReceived);
             if (!m_SerialPort.IsOpen)
             {
-                // If Open throws, the error is swallowed and the port stays closed, so nothing is
-                // received while the program runs.
+                // If Open throws at the start, the port stays closed and the user is told to check it.
                 try
                 {
                     m_SerialPort.PortName = PortName;
@@ -74,6 +74,12 @@ namespace jieshou
                 }
                 catch
                 {
+                    // The button is enabled only at the start. Mono raises Load again when the tray
+                    // brings the window back, and that finds the port still held by this program.
+                    if (button1.Enabled)
+                    {
+                        MessageBox.Show("机器端口故障，请检查端口！", "信息提示！", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    }
                 }
 
             }
@@ -140,6 +146,11 @@ namespace jieshou
                 xm1 = ssssss[85].ToString() + ssssss[86].ToString() + ssssss[87].ToString() + ssssss[88].ToString();
                 jg1 = ssssss[96].ToString() + ssssss[97].ToString() + ssssss[98].ToString() + ssssss[99].ToString() +
                     ssssss[100].ToString() + ssssss[101].ToString() + ssssss[102].ToString();
+            }
+            // A frame with none of the four item codes has no result to save.
+            if (xm1 == "")
+            {
+                return;
             }
             // Today's result for this sample and item is updated if present, otherwise inserted.
             // The day is bounded by Jet # date literals with strict comparisons.

@@ -101,7 +101,7 @@ namespace jieshou.Tests
         }
 
         [Fact]
-        public void ReceiveAFrameShorterThanTheParserReadsSavesNothing()
+        public void ReceiveAFrameTheParserCannotReadSavesNothing()
         {
             string frame = Path.Combine(folder, "frame");
             Run(frame, "8", "APTT", "35.2");
@@ -111,10 +111,32 @@ namespace jieshou.Tests
             }
             // The program reads what has arrived 1.5 s after a frame starts, so frames come further apart.
             Thread.Sleep(2000);
+            Send("7", "XYZ", "35.2");
+            Thread.Sleep(2000);
             Send("9", "APTT", "35.2");
             WaitFor(() => Sql("select * from jieguobiao").Rows.Count > 0);
             Assert.Equal("9", Sql("select jianyanhao from jieguobiao").Rows[0][0]);
             Assert.Equal(1, Sql("select * from jieguobiao").Rows.Count);
+            Assert.Equal(0, Sql("select * from huanzheluru where shifouchujieguo=?", "已出结果").Rows.Count);
+        }
+
+        [Fact]
+        public void StartSaysSoWhenThePortCannotBeOpened()
+        {
+            Sql("update xitongcanshu set yi=?", "/dev/ttyS8");
+            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "jieshou.exe") + "\"") { WorkingDirectory = folder, UseShellExecute = false };
+            using (Process program = Process.Start(start))
+            {
+                try
+                {
+                    // The message box's button is the only window named OK.
+                    WaitFor(() => Output("xwininfo", "-root -tree").Contains("\"OK\""));
+                }
+                finally
+                {
+                    program.Kill();
+                }
+            }
         }
 
         [Fact]
