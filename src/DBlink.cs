@@ -23,7 +23,7 @@ namespace jieshou
         {
             OleDbConnection Conn;
             Conn = new OleDbConnection("Provider=Microsoft.Jet.OLEDB.4.0;Data Source=xuening.mdb;Persist Security Info=False");
-            DataTable da = new DataTable();
+            DataTable table = new DataTable();
 
             if (Conn.State == ConnectionState.Closed)
             {
@@ -52,14 +52,14 @@ namespace jieshou
                 }
             }
             using (Conn)
-            using (OleDbDataAdapter ss3 = new OleDbDataAdapter(sql, Conn))
+            using (OleDbDataAdapter adapter = new OleDbDataAdapter(sql, Conn))
             {
                 // Jet binds ? placeholders by position, so parameters must follow placeholder order;
                 // their names are ignored.
-                ss3.SelectCommand.Parameters.AddRange(parameters);
-                ss3.Fill(da);
+                adapter.SelectCommand.Parameters.AddRange(parameters);
+                adapter.Fill(table);
             }
-            return da;
+            return table;
         }
         public static bool Execute(string sql)
         {
@@ -69,7 +69,6 @@ namespace jieshou
         {
             OleDbConnection Conn;
             Conn = new OleDbConnection("Provider=Microsoft.Jet.OLEDB.4.0;Data Source=xuening.mdb;Persist Security Info=False");
-            bool dd = true;
 
             if (Conn.State == ConnectionState.Closed)
             {
@@ -104,9 +103,8 @@ namespace jieshou
                 com.Parameters.AddRange(parameters);
                 com.ExecuteNonQuery();
             }
-            // dd never changes, so this returns true; a failed statement surfaces as an exception
-            // from ExecuteNonQuery.
-            return dd;
+            // Always true: a failed statement surfaces as an exception from ExecuteNonQuery.
+            return true;
         }
     }
 }
