@@ -93,59 +93,59 @@ namespace jieshou
             // This handler runs on a worker thread, not the UI thread. ReadExisting returns only
             // what is already buffered, so this wait decides how much of the frame is read.
             Thread.Sleep(1500);//协议解析并没有发出数据，续上一秒，故睡眠一下
-            StringBuilder ssssss = new StringBuilder();
+            StringBuilder frame = new StringBuilder();
             // Upper-cased so the item codes at 85–88 match whatever case the analyzer sends.
-            ssssss.Append(m_SerialPort.ReadExisting().ToUpper());
+            frame.Append(m_SerialPort.ReadExisting().ToUpper());
             // Shortest frame the parser reads: single-item results end at index 102.
-            if (ssssss.Length < 103)
+            if (frame.Length < 103)
             {
                 return;
             }
             //保存日期
-            string riqi = ssssss[9].ToString() + ssssss[10].ToString() + ssssss[11].ToString() + ssssss[12].ToString() + "/" +
-                ssssss[15].ToString() + ssssss[16].ToString() + "/" + ssssss[19].ToString() + ssssss[20].ToString() + " " +
-                ssssss[27].ToString() + ssssss[28].ToString() + ssssss[29].ToString() + ssssss[30].ToString() + ssssss[31].ToString() + ssssss[32].ToString() + ssssss[33].ToString() + ssssss[34].ToString(); ;
+            string riqi = frame[9].ToString() + frame[10].ToString() + frame[11].ToString() + frame[12].ToString() + "/" +
+                frame[15].ToString() + frame[16].ToString() + "/" + frame[19].ToString() + frame[20].ToString() + " " +
+                frame[27].ToString() + frame[28].ToString() + frame[29].ToString() + frame[30].ToString() + frame[31].ToString() + frame[32].ToString() + frame[33].ToString() + frame[34].ToString();
             // The sample number is the three characters at 50–52. Trim later drops padding, so " 7
             // " is stored as "7".
-            string jianyanhao = ssssss[50].ToString() + ssssss[51].ToString() + ssssss[52].ToString();
+            string jianyanhao = frame[50].ToString() + frame[51].ToString() + frame[52].ToString();
             //初始化项目、结果
             string xm1 = "", jg1 = "", xm2 = "", jg2 = "";
 
             // The item code is the four characters at 85–88. Two-letter codes are space-padded and
             // stored without the padding; " FIB" keeps its space until Trim.
-            if (ssssss[85].ToString() == " " && ssssss[86].ToString() == "P" && ssssss[87].ToString() == "T" && ssssss[88].ToString() == " ")
+            if (frame[85].ToString() == " " && frame[86].ToString() == "P" && frame[87].ToString() == "T" && frame[88].ToString() == " ")
             {
                 // A PT frame also carries a second item at 117–119 and its value at 126–132, so it
                 // needs at least 133 characters.
-                if (ssssss.Length < 133)
+                if (frame.Length < 133)
                 {
                     return;
                 }
-                xm1 = ssssss[86].ToString() + ssssss[87].ToString();
+                xm1 = frame[86].ToString() + frame[87].ToString();
                 // Each result is the seven characters at 96–102.
-                jg1 = ssssss[96].ToString() + ssssss[97].ToString() + ssssss[98].ToString() + ssssss[99].ToString() +
-                    ssssss[100].ToString() + ssssss[101].ToString() + ssssss[102].ToString();
-                xm2 = ssssss[117].ToString() + ssssss[118].ToString() + ssssss[119].ToString();
-                jg2 = ssssss[126].ToString() + ssssss[127].ToString() + ssssss[128].ToString() + ssssss[129].ToString() +
-                    ssssss[130].ToString() + ssssss[131].ToString() + ssssss[132].ToString();
+                jg1 = frame[96].ToString() + frame[97].ToString() + frame[98].ToString() + frame[99].ToString() +
+                    frame[100].ToString() + frame[101].ToString() + frame[102].ToString();
+                xm2 = frame[117].ToString() + frame[118].ToString() + frame[119].ToString();
+                jg2 = frame[126].ToString() + frame[127].ToString() + frame[128].ToString() + frame[129].ToString() +
+                    frame[130].ToString() + frame[131].ToString() + frame[132].ToString();
             }
-            if (ssssss[85].ToString() == "A" && ssssss[86].ToString() == "P" && ssssss[87].ToString() == "T" && ssssss[88].ToString() == "T")
+            if (frame[85].ToString() == "A" && frame[86].ToString() == "P" && frame[87].ToString() == "T" && frame[88].ToString() == "T")
             {
-                xm1 = ssssss[85].ToString() + ssssss[86].ToString() + ssssss[87].ToString() + ssssss[88].ToString();
-                jg1 = ssssss[96].ToString() + ssssss[97].ToString() + ssssss[98].ToString() + ssssss[99].ToString() +
-                    ssssss[100].ToString() + ssssss[101].ToString() + ssssss[102].ToString();
+                xm1 = frame[85].ToString() + frame[86].ToString() + frame[87].ToString() + frame[88].ToString();
+                jg1 = frame[96].ToString() + frame[97].ToString() + frame[98].ToString() + frame[99].ToString() +
+                    frame[100].ToString() + frame[101].ToString() + frame[102].ToString();
             }
-            if (ssssss[85].ToString() == " " && ssssss[86].ToString() == "T" && ssssss[87].ToString() == "T" && ssssss[88].ToString() == " ")
+            if (frame[85].ToString() == " " && frame[86].ToString() == "T" && frame[87].ToString() == "T" && frame[88].ToString() == " ")
             {
-                xm1 = ssssss[86].ToString() + ssssss[87].ToString();
-                jg1 = ssssss[96].ToString() + ssssss[97].ToString() + ssssss[98].ToString() + ssssss[99].ToString() +
-                    ssssss[100].ToString() + ssssss[101].ToString() + ssssss[102].ToString();
+                xm1 = frame[86].ToString() + frame[87].ToString();
+                jg1 = frame[96].ToString() + frame[97].ToString() + frame[98].ToString() + frame[99].ToString() +
+                    frame[100].ToString() + frame[101].ToString() + frame[102].ToString();
             }
-            if (ssssss[85].ToString() == " " && ssssss[86].ToString() == "F" && ssssss[87].ToString() == "I" && ssssss[88].ToString() == "B")
+            if (frame[85].ToString() == " " && frame[86].ToString() == "F" && frame[87].ToString() == "I" && frame[88].ToString() == "B")
             {
-                xm1 = ssssss[85].ToString() + ssssss[86].ToString() + ssssss[87].ToString() + ssssss[88].ToString();
-                jg1 = ssssss[96].ToString() + ssssss[97].ToString() + ssssss[98].ToString() + ssssss[99].ToString() +
-                    ssssss[100].ToString() + ssssss[101].ToString() + ssssss[102].ToString();
+                xm1 = frame[85].ToString() + frame[86].ToString() + frame[87].ToString() + frame[88].ToString();
+                jg1 = frame[96].ToString() + frame[97].ToString() + frame[98].ToString() + frame[99].ToString() +
+                    frame[100].ToString() + frame[101].ToString() + frame[102].ToString();
             }
             // A frame with none of the four item codes has no result to save.
             if (xm1 == "")
